@@ -109,7 +109,7 @@ public static class Logic
 
   public static string BackupPath(string root, string backupRoot, string file)
   {
-    string rel = file.StartsWith(root, StringComparison.OrdinalIgnoreCase) ? file.Substring(root.Length).TrimStart('\\') : Path.GetFileName(file);
+    string rel = file.StartsWith(root, StringComparison.OrdinalIgnoreCase) ? file.Substring(root.Length).TrimStart('\\', '/') : Path.GetFileName(file);
     return Path.Combine(backupRoot, rel);
   }
 }
