@@ -32,9 +32,10 @@ public class RuleTests
 
     [Fact]
     public void DetectTellsEncodingAndNewline() {
-        var k = Logic.Detect(Cat(B(0xEF, 0xBB, 0xBF), Encoding.UTF8.GetBytes("ネコ")));
+        var u8 = Cat(B(0xEF, 0xBB, 0xBF), Encoding.UTF8.GetBytes("ネコ"));
+        var k = Logic.Detect(u8);
         Assert.Equal("utf-8", k.Name); Assert.True(k.Bom);
-        Assert.Equal("ネコ", Logic.Text(Cat(B(0xEF, 0xBB, 0xBF), Encoding.UTF8.GetBytes("ネコ")), k));
+        Assert.Equal("ネコ", Logic.Text(u8, k));
         var le = Cat(B(0xFF, 0xFE), Encoding.Unicode.GetBytes("ネコ"));
         k = Logic.Detect(le);
         Assert.Equal("utf-16le", k.Name); Assert.True(k.Bom);
