@@ -183,7 +183,7 @@ internal class App : Form {
         foreach (var f in files) {
             try {
                 var b = File.ReadAllBytes(f); var k = Logic.Detect(b);
-                int n; var outb = Logic.Replace(b, k, re, to.Text, out n);
+                int n; var outb = Logic.Replace(b, k, re, rx.Checked ? to.Text : to.Text.Replace("$", "$$"), out n);
                 if (n < 0) { skip.Add(Path.GetFileName(f) + "（" + k.Name + " で書けない文字）"); continue; }
                 if (outb == null) continue;
                 var back = Logic.BackupPath(root, outDir, f);
@@ -204,12 +204,12 @@ internal class App : Form {
         if (!Directory.Exists(BackupBase)) return;
         var last = Directory.GetDirectories(BackupBase).OrderByDescending(x => x).FirstOrDefault();
         if (last == null) return;
-        string list = Path.Combine(last, "_list.txt"); int n = 0;
+        string list = Path.Combine(last, "_list.txt"); int n = 0; bool kept = false;
         if (File.Exists(list)) foreach (var line in File.ReadAllLines(list)) {
             var p = line.Split('\t');
-            if (p.Length == 2 && File.Exists(p[1])) { try { File.Copy(p[1], p[0], true); n++; } catch { } }
+            if (p.Length == 2 && File.Exists(p[1])) { try { File.Copy(p[1], p[0], true); n++; } catch { kept = true; } }
         }
-        try { Directory.Delete(last, true); } catch { }
+        if (!kept) try { Directory.Delete(last, true); } catch { }   // a backup not put back stays for the next undo
         status.Text = n + " ファイルを置換の前に戻しました";
         undo.Enabled = Directory.GetDirectories(BackupBase).Length > 0;
     }

@@ -2,6 +2,8 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
+using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace ValdaVo.Tests {
@@ -69,6 +71,36 @@ public class RuleTests
         var sj = Encoding.GetEncoding(932).GetBytes("株式会社ネコ");
         Assert.Null(Logic.Replace(sj, Logic.Detect(sj), Logic.Pattern("ネコ", false, false), "🐱", out n));
         Assert.Equal(-1, n);
+    }
+
+    [Fact]
+    public void ReplaceWritesDollarsAsTypedAndUndoKeepsWhatItCouldNotPutBack() {
+        string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()), f = Path.Combine(dir, "a.txt");
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(f, "ネコ\n");
+        App.BackupBase = Path.Combine(dir, "backup");
+        string replaced = null; int left = 0;
+        var t = new Thread(() => {
+            var a = new App(dir) { Confirm = false };
+            a.Set(dir, "ネコ", "$0 $$");
+            int step = 0;
+            a.Done = () => {
+                if (++step == 1) { a.ReplaceChecked(); return; }
+                replaced = File.ReadAllText(f);
+                using (new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.None)) a.UndoLast();
+                left = Directory.GetDirectories(App.BackupBase).Length;
+                a.UndoLast();
+                a.Close();
+            };
+            a.Shown += (s, e) => a.Search();
+            Application.Run(a);
+        });
+        t.Start();
+        Assert.True(t.Join(60000), "hung");
+        Assert.Equal("$0 $$\n", replaced);
+        Assert.Equal(1, left);
+        Assert.Equal("ネコ\n", File.ReadAllText(f));
+        Directory.Delete(dir, true);
     }
 
     [Fact]
