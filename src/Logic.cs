@@ -76,13 +76,13 @@ public static class Logic
     string t = re.Replace(text, m => { c++; return m.Result(to ?? ""); });
     count = c;
     if (c == 0) return null;
-    Encoding pend = k.Name == "shift_jis" ? SJIS
-                   : k.Name == "utf-16le" ? (Encoding)new UnicodeEncoding(false, false, true)
+    Encoding enc = k.Name == "shift_jis" ? SJIS
+                   : k.Name == "utf-16le" ? new UnicodeEncoding(false, false, true)
                    : k.Name == "utf-16be" ? (Encoding)new UnicodeEncoding(true, false, true)
                    : new UTF8Encoding(false, true);                  // BOM はもとのものが先頭に付く
     try
     {
-      byte[] body = pend.GetBytes(t);
+      byte[] body = enc.GetBytes(t);
       byte[] pre = k.Bom ? k.Enc.GetPreamble() : new byte[0];
       return pre.Concat(body).ToArray();
     }
