@@ -49,8 +49,7 @@ internal class App : Form {
         g.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 230));
         // The label is one control that takes only the space it needs.
         Func<string,Label> L = t => new Label { Text = t, AutoSize = true, Margin = new Padding(0, 6, 0, 0) };
-        TextBox[] fills = { dir, q, to, ext };
-        foreach (var tb in fills) tb.Dock = DockStyle.Fill;
+        foreach (var tb in new[] { dir, q, to, ext }) tb.Dock = DockStyle.Fill;
         var pick = new Button { Text = "選ぶ…", Width = 64 };
         g.Controls.Add(L("フォルダ"), 0, 0); g.Controls.Add(dir, 1, 0); g.Controls.Add(pick, 2, 0);
         g.Controls.Add(L("探す文字"), 0, 1); g.Controls.Add(q, 1, 1); g.Controls.Add(L("種類"), 2, 1); g.Controls.Add(ext, 3, 1);
@@ -106,7 +105,7 @@ internal class App : Form {
         cts = new CancellationTokenSource(); var ct = cts.Token;
         find.Text = "やめる"; lv.Items.Clear(); lv.Groups.Clear();
         var filter = Logic.Filter(ext.Text);
-        bool off = office.Checked;
+        bool inOffice = office.Checked;
         var sw = System.Diagnostics.Stopwatch.StartNew();
 
         new Thread(() => {
@@ -125,7 +124,7 @@ internal class App : Form {
                 foreach (var f in fileList) {
                     if (ct.IsCancellationRequested) break;
                     try {
-                        if (Office.Is(f)) { if (!off) continue;
+                        if (Office.Is(f)) { if (!inOffice) continue;
                             files++; foreach (var h in Logic.Find(f, Office.Text(f), re, "Office", 200))
                                 hits.Add(Tuple.Create(h, "")); continue; }
                         if (!filter(f) || new FileInfo(f).Length > 50 << 20) continue;
