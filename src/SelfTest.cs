@@ -47,7 +47,7 @@ static class SelfTest
         ok(File.ReadAllText(Path.Combine(root, "node_modules", "x.js")) == "株式会社ネコ", "node_modules は触らない");
         a.UndoLast();
         ok(Encoding.GetEncoding(932).GetString(File.ReadAllBytes(Path.Combine(root, "見積_sjis.txt"))).StartsWith("株式会社ネコ"), "元に戻す");
-        var pr2 = Process.GetCurrentProcess(); pr2.Refresh(); Console.WriteLine("mem_mb=" + (pr2.WorkingSet64 / 1048576.0).ToString("0.0"));
+        var pr = Process.GetCurrentProcess(); pr.Refresh(); Console.WriteLine("mem_mb=" + (pr.WorkingSet64 / 1048576.0).ToString("0.0"));
         Directory.Delete(root, true);
         Console.WriteLine(ng == 0 ? "OK selftest" : "NG selftest " + ng);
         Environment.Exit(ng);
