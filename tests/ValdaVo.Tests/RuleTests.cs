@@ -95,6 +95,7 @@ public class RuleTests
             a.Shown += (s, e) => a.Search();
             Application.Run(a);
         });
+        t.SetApartmentState(ApartmentState.STA);   // as Main's [STAThread]; AllowDrop needs it on Windows
         t.Start();
         Assert.True(t.Join(60000), "hung");
         Assert.Equal("$0 $$\n", replaced);
